@@ -217,7 +217,7 @@ static class RealismAdapters {
 			kerbals.Children.Add(GenericCompatibilityLayer.Capture(crewNode));
 		}
 		state.Children.Add(kerbals);
-		return new CompatibilityPacket { Kind = CompatibilityKind.Scenario, Vessel = vessel.id, ModuleType = "KERBALISM:DB", State = state };
+		return new CompatibilityPacket { Kind = CompatibilityKind.VesselModuleState, Vessel = vessel.id, ModuleType = "KERBALISM:DB", State = state };
 	}
 
 	// Kerbalism has no supported public mutation API for remote databases.  This

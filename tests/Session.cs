@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using KerbalTogether;
+using KerbalTogether.Core;
+using KspGame;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace KerbalTogether.Tests
+{
+    /// <summary>A game started as KSP starts it, in this process, beside the host stand-in on a free loopback port.</summary>
+    public abstract class Session : IDisposable
+    {
+        public static readonly string Installed = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../game"));
+        protected readonly string Root = Directory.CreateTempSubdirectory("ksp").FullName;
+        protected readonly Game Game;
+        protected int Port;
+        Process host;
+
+        protected Session()
+        {
+            _ = new[] { typeof(LmpClient.MainSystem), typeof(GenericCompatibilityLayer), typeof(RealFuels.ModuleEnginesRF) };
+            LmpClient.Systems.SettingsSys.SettingsSystem.CurrentSettings.PlayerName = "Alice";
+            Game = new Game(Root);
+        }
+
+        protected void Host(string password = "")
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); Port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            host = Process.Start(new ProcessStartInfo(Path.Combine(Installed, "KerbalTogether.Host.exe"), new[] { Root, Port.ToString(), password }) { RedirectStandardOutput = true });
+            host.StandardOutput.ReadLine();
+        }
+
+        protected void Join(string password = "")
+        {
+            Game.Act("type 2 " + Port); Game.Act("type 3 " + password); Game.Act("click Join address");
+            Until(() => GenericCompatibilityLayer.Active);
+        }
+
+        protected void Until(Func<bool> condition)
+        {
+            for (int i = 0; i < 500 && !condition(); i++) { Engine.Frame(0.1f); Thread.Sleep(5); }
+            Assert.True(condition());
+        }
+
+        /// <summary>Runs frames for the given game seconds.</summary>
+        protected void Run(float seconds) { for (float t = 0; t < seconds; t += 0.1f) { Engine.Frame(0.1f); Thread.Sleep(2); } }
+
+        public void Dispose()
+        {
+            Game.Quit();
+            if (host != null) { host.Kill(); host.WaitForExit(); }
+            Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>Another player, speaking the Luna stand-in's protocol to the host.</summary>
+    public sealed class Peer : IDisposable
+    {
+        readonly TcpClient client;
+        readonly StreamWriter writer;
+        public readonly BlockingCollection<(bool Reliable, CompatibilityPacket Packet)> Received = new BlockingCollection<(bool, CompatibilityPacket)>();
+
+        public Peer(int port, string name, SavedNode profile = null)
+        {
+            client = new TcpClient("127.0.0.1", port); writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
+            var reader = new StreamReader(client.GetStream());
+            writer.WriteLine("HELLO " + name + " ");
+            new Thread(() =>
+            {
+                try
+                {
+                    for (string line; (line = reader.ReadLine()) != null;)
+                        if (line.StartsWith("MOD ")) { var words = line.Split(' '); var bytes = Convert.FromBase64String(words[3]); Received.Add((words[1] == "1", CompatibilityPacket.Decode(bytes, bytes.Length))); }
+                }
+                catch (IOException) { }
+            }) { IsBackground = true }.Start();
+            var hello = new CompatibilityPacket { Kind = CompatibilityKind.CapabilityHello };
+            hello.State.Children.Add(profile ?? new SavedNode { Name = "WorldProfile" });
+            Send(hello);
+        }
+
+        public void Lock(Guid vessel) => writer.WriteLine("LOCK Update " + vessel);
+        public void Send(CompatibilityPacket packet) => writer.WriteLine("MOD 0 1 KerbalTogether.Compatibility.v2 " + Convert.ToBase64String(packet.Encode()));
+
+        /// <summary>The next packet that matches, within a few seconds; null when none came.</summary>
+        public CompatibilityPacket Next(Func<CompatibilityPacket, bool> match, int milliseconds = 5000)
+        {
+            var clock = Stopwatch.StartNew();
+            while (Received.TryTake(out var item, Math.Max(0, milliseconds - (int)clock.ElapsedMilliseconds))) if (match(item.Packet)) return item.Packet;
+            return null;
+        }
+
+        public void Dispose() => client.Close();
+    }
+}
