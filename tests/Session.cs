@@ -47,12 +47,22 @@ namespace KerbalTogether.Tests
 
         protected void Until(Func<bool> condition)
         {
-            for (int i = 0; i < 500 && !condition(); i++) { Engine.Frame(0.1f); Thread.Sleep(5); }
+            for (int i = 0; i < 500 && !condition(); i++) Frame();
             Assert.True(condition());
         }
 
+        protected static T Module<T>() => FlightGlobals.ActiveVessel.parts.SelectMany(p => p.Modules).OfType<T>().First();
+
+        protected static T Scenario<T>() => ScenarioRunner.GetLoadedModules().OfType<T>().Single();
+
+        protected static SavedNode Node(string name, params string[] namesAndValues) =>
+            new SavedNode { Name = name, Values = namesAndValues.Chunk(2).Select(p => new SavedValue { Name = p[0], Value = p[1] }).ToList() };
+
         /// <summary>Runs frames for the given game seconds.</summary>
-        protected void Run(float seconds) { for (float t = 0; t < seconds; t += 0.1f) { Engine.Frame(0.1f); Thread.Sleep(2); } }
+        protected void Run(float seconds) { for (float t = 0; t < seconds; t += 0.1f) Frame(); }
+
+        /// <summary>A tenth of a game second, with time for the network to deliver.</summary>
+        internal static void Frame() { Engine.Frame(0.1f); Thread.Sleep(10); }
 
         public void Dispose()
         {
@@ -68,6 +78,10 @@ namespace KerbalTogether.Tests
         readonly TcpClient client;
         readonly StreamWriter writer;
         public readonly BlockingCollection<(bool Reliable, CompatibilityPacket Packet)> Received = new BlockingCollection<(bool, CompatibilityPacket)>();
+        /// <summary>The epoch of the last CapabilityAccept this player heard.</summary>
+        public long Epoch;
+        /// <summary>Whether the packet Next returned came reliably.</summary>
+        public bool Reliable;
 
         public Peer(int port, string name, SavedNode profile = null)
         {
@@ -79,7 +93,12 @@ namespace KerbalTogether.Tests
                 try
                 {
                     for (string line; (line = reader.ReadLine()) != null;)
-                        if (line.StartsWith("MOD ")) { var words = line.Split(' '); var bytes = Convert.FromBase64String(words[3]); Received.Add((words[1] == "1", CompatibilityPacket.Decode(bytes, bytes.Length))); }
+                                                if (line.StartsWith("MOD "))
+                        {
+                            var words = line.Split(' '); var bytes = Convert.FromBase64String(words[3]); var packet = CompatibilityPacket.Decode(bytes, bytes.Length);
+                            if (packet.Kind == CompatibilityKind.CapabilityAccept) Epoch = packet.Epoch;
+                            Received.Add((words[1] == "1", packet));
+                        }
                 }
                 catch (IOException) { }
             }) { IsBackground = true }.Start();
@@ -91,11 +110,18 @@ namespace KerbalTogether.Tests
         public void Lock(Guid vessel) => writer.WriteLine("LOCK Update " + vessel);
         public void Send(CompatibilityPacket packet) => writer.WriteLine("MOD 0 1 KerbalTogether.Compatibility.v2 " + Convert.ToBase64String(packet.Encode()));
 
-        /// <summary>The next packet that matches, within a few seconds; null when none came.</summary>
-        public CompatibilityPacket Next(Func<CompatibilityPacket, bool> match, int milliseconds = 5000)
+        /// <summary>Sends a snapshot of a module of the game's vessel, as this player's layer would capture it.</summary>
+        public void Send(CompatibilityKind kind, PartModule module, long sequence, SavedNode state) =>
+            Send(new CompatibilityPacket { Kind = kind, Vessel = module.vessel.id, Part = module.part.flightID, ModuleIndex = module.part.Modules.IndexOf(module), ModuleType = module.GetType().Assembly.GetName().Name + ":" + module.GetType().FullName, Sequence = sequence, State = state });
+
+        /// <summary>The next packet that matches, while the game runs for at most the given seconds; null when none came.</summary>
+        public CompatibilityPacket Next(Func<CompatibilityPacket, bool> match, float seconds = 10)
         {
-            var clock = Stopwatch.StartNew();
-            while (Received.TryTake(out var item, Math.Max(0, milliseconds - (int)clock.ElapsedMilliseconds))) if (match(item.Packet)) return item.Packet;
+            for (float waited = 0; waited <= seconds; waited += 0.1f)
+            {
+                while (Received.TryTake(out var item)) if (match(item.Packet)) { Reliable = item.Reliable; return item.Packet; }
+                Session.Frame();
+            }
             return null;
         }
 
