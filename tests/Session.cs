@@ -39,9 +39,9 @@ namespace KerbalTogether.Tests
             host.StandardOutput.ReadLine();
         }
 
-        protected void Join(string password = "")
+        protected void Join()
         {
-            Game.Act("type 2 " + Port); Game.Act("type 3 " + password); Game.Act("click Join address");
+            Game.Act("type 2 " + Port); Game.Act("click Join address");
             Until(() => GenericCompatibilityLayer.Active);
         }
 
