@@ -36,8 +36,7 @@ namespace KspGame
         /// <summary>Ends the scene and starts another, with its add-ons.</summary>
         void Scene(KSPAddon.Startup scene)
         {
-            Engine.ClearScene(false);
-            FlightGlobals.Vessels.Clear(); FlightGlobals.ActiveVessel = null; ScenarioRunner.GetLoadedModules().Clear();
+            EndScene(false);
             HighLogic.LoadedSceneIsFlight = scene == KSPAddon.Startup.Flight;
             foreach (var type in types)
                 if (type.GetCustomAttribute<KSPAddon>() is KSPAddon addon && addon.startup == scene && (!addon.once || made.Add(type))) new GameObject(type.Name).AddComponent(type);
@@ -160,12 +159,14 @@ namespace KspGame
             Engine.Frame(Step);
         }
 
-        /// <summary>Closes the game: every object goes, as when KSP quits.</summary>
-        public void Quit()
+        static void EndScene(bool everything)
         {
-            Engine.ClearScene(true);
+            Engine.ClearScene(everything);
             FlightGlobals.Vessels.Clear(); FlightGlobals.ActiveVessel = null; ScenarioRunner.GetLoadedModules().Clear();
         }
+
+        /// <summary>Closes the game: every object goes, as when KSP quits.</summary>
+        public void Quit() => EndScene(true);
     }
 
     public static class Program
