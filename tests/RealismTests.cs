@@ -119,10 +119,7 @@ namespace KerbalTogether.Tests
         [Fact]
         public void FreeIvaPosesComeAndGoAndARejectReturnsTheKerbalToItsSeat()
         {
-            Host(); Join();
-            using var bob = new Peer(Port, "Bob");
-            Game.Act("flight Probe");
-            Until(() => bob.Epoch == 2);
+            using var bob = FlyBesideBob("");
             bool Pose(CompatibilityPacket packet, bool active) => packet.Kind == CompatibilityKind.Iva && IvaPose.TryRead(packet, out var pose) && pose.Active == active;
             Game.Act("iva Jebediah Kerman");
             Assert.NotNull(bob.Next(p => Pose(p, true))); Assert.False(bob.Reliable);

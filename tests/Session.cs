@@ -45,6 +45,16 @@ namespace KerbalTogether.Tests
             Until(() => GenericCompatibilityLayer.Active);
         }
 
+        /// <summary>This game joins first and flies Probe; Bob joins after it.</summary>
+        protected Peer FlyBesideBob(string modules)
+        {
+            Host(); Join();
+            var bob = new Peer(Port, "Bob");
+            Game.Act("flight Probe " + modules);
+            Until(() => bob.Epoch == 2);
+            return bob;
+        }
+
         protected void Until(Func<bool> condition)
         {
             for (int i = 0; i < 500 && !condition(); i++) Frame();

@@ -100,10 +100,7 @@ namespace KerbalTogether.Tests
         [Fact]
         public void OwnerPublishesChangedFieldsAndHoldsUnchangedOnes()
         {
-            Host(); Join();
-            using var bob = new Peer(Port, "Bob");
-            Game.Act("flight Probe ProbeCore");
-            Until(() => bob.Epoch == 2);
+            using var bob = FlyBesideBob("ProbeCore");
             Game.Act("set ProbeCore mode 4");
             var sent = bob.Next(p => p.Kind == CompatibilityKind.SimulationState && StateTree.Value(p.State, "mode") == "4");
             Assert.Equal("Alice", sent.Owner);
