@@ -199,7 +199,7 @@ namespace KerbalTogether
                     if (StateTree.Value(packet.State, "disconnect") == bool.TrueString) bridge.Disconnect(Status);
                     else FreeIvaPeerSync.Rejected(Status);
                 }
-                else if (packet.Kind == CompatibilityKind.Inertial) FreeIvaPeerSync.Receive(packet);
+                else if (packet.Kind == CompatibilityKind.Iva) FreeIvaPeerSync.Receive(packet);
                 else if (pending.Count < 2048 || pending.ContainsKey(packet.Key))
                     if (ordering.IsFresh(packet))
                         if (!pending.TryGetValue(packet.Key, out var existing) || existing.Bootstrap || !packet.Bootstrap && (existing.Owner != packet.Owner || existing.Epoch != packet.Epoch || existing.Sequence < packet.Sequence))
@@ -269,7 +269,7 @@ namespace KerbalTogether
                 var bytes = type.GetField("Data")?.GetValue(__0) as byte[];
                 int count = (int)(type.GetField("NumBytes")?.GetValue(__0) ?? 0);
                 var packet = bytes == null ? null : CompatibilityPacket.Decode(bytes, count);
-                type.GetField("Reliable")?.SetValue(__0, packet == null || packet.Kind != CompatibilityKind.Inertial || !IvaPose.TryRead(packet, out var pose) || !pose.Active);
+                type.GetField("Reliable")?.SetValue(__0, packet == null || packet.Kind != CompatibilityKind.Iva || !IvaPose.TryRead(packet, out var pose) || !pose.Active);
             }
         }
         void ApplyPending()

@@ -4,7 +4,7 @@ using System.IO;
 
 namespace KerbalTogether.Core
 {
-    public enum CompatibilityKind { CapabilityHello, CapabilityAccept, Reject, SimulationState, PartState, ScenarioState, VesselModuleState, Inertial, Iva = Inertial }
+    public enum CompatibilityKind { CapabilityHello, CapabilityAccept, Reject, SimulationState, PartState, ScenarioState, VesselModuleState, Iva }
 
     public sealed class SavedValue
     {

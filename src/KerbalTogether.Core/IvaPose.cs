@@ -23,7 +23,7 @@ namespace KerbalTogether.Core
         public static bool TryRead(CompatibilityPacket packet, out IvaPose pose)
         {
             pose = null;
-            if (packet.Kind != CompatibilityKind.Inertial) return false;
+            if (packet.Kind != CompatibilityKind.Iva) return false;
             var read = new IvaPose();
             try
             {
