@@ -105,9 +105,9 @@ static class RealismAdapters {
 		if (name == "RealAntennas.ModuleRealAntenna") {
 			// RealAntennas rebuilds this node while saving/syncing.  Generic field
 			// comparison would see that self-inflicted save and create a feedback loop.
-			var module2 = new ConfigNode("MODULE"); module.Save(module2);
-			foreach (ConfigNode child in module2.nodes) if (child.name == "TARGET") state.Children.Add(GenericCompatibilityLayer.Capture(child));
-			StateTree.Set(state, "$targetPresent", module2.HasNode("TARGET").ToString());
+			var saved = new ConfigNode("MODULE"); module.Save(saved);
+			foreach (ConfigNode child in saved.nodes) if (child.name == "TARGET") state.Children.Add(GenericCompatibilityLayer.Capture(child));
+			StateTree.Set(state, "$targetPresent", saved.HasNode("TARGET").ToString());
 		}
 		if (name == "RealFuels.Tanks.ModuleFuelTanks") {
 			if (AccessTools.Field(type, "tanksDict")?.GetValue(module) is System.Collections.IDictionary tanks)
@@ -128,8 +128,8 @@ static class RealismAdapters {
 			if (changed.Any(f => f is "type" or "volume" or "totalVolume" or "utilization")) { var node = GenericCompatibilityLayer.Restore(state); node.name = "MODULE"; module.Load(node); }
 			if (AccessTools.Field(type, "tanksDict")?.GetValue(module) is System.Collections.IDictionary tanks)
 				foreach (var declared in state.Children.Where(n => n.Name == "TANK")) {
-					var name2 = StateTree.Value(declared, "name");
-					if (name2 == null || !tanks.Contains(name2)) continue; var tank = tanks[name2]!;
+					var tankName = StateTree.Value(declared, "name");
+					if (tankName == null || !tanks.Contains(tankName)) continue; var tank = tanks[tankName]!;
 					Invoke(tank, "Load", new[] { typeof(ConfigNode) }, GenericCompatibilityLayer.Restore(declared));
 					// RF resets these mutable fields in Load; the protected properties are the supported API.
 					if (double.TryParse(StateTree.Value(declared, "maxAmount"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var max)) tank.GetType().GetProperty("maxAmount")!.SetValue(tank, max);
@@ -144,8 +144,8 @@ static class RealismAdapters {
 				var target = type.GetProperty("Target")!;
 				var current = target.GetValue(module);
 				if (targetNode != null) {
-					var module2 = new ConfigNode("MODULE"); module.Save(module2);
-					var configured = module2.GetNode("TARGET");
+					var saved = new ConfigNode("MODULE"); module.Save(saved);
+					var configured = saved.GetNode("TARGET");
 					if (configured == null || StateTree.Hash(GenericCompatibilityLayer.Capture(configured)) != StateTree.Hash(targetNode)) {
 						var load = LunaBridge.Find("RealAntennas.Targeting.AntennaTarget")!.GetMethod("LoadFromConfig", BindingFlags.Public | BindingFlags.Static)!;
 						target.SetValue(module, load.Invoke(null, new object[] { GenericCompatibilityLayer.Restore(targetNode), antenna }));
@@ -200,9 +200,9 @@ static class RealismAdapters {
 	}
 
 	public static CompatibilityPacket? CaptureKerbalismVessel(Vessel vessel) {
-		var baseType = LunaBridge.Find("KERBALISM.DB");
-		if (baseType == null || vessel.protoVessel == null) return null;
-		var method = baseType.GetMethod("KerbalismData", new[] { typeof(Vessel) });
+		var db = LunaBridge.Find("KERBALISM.DB");
+		if (db == null || vessel.protoVessel == null) return null;
+		var method = db.GetMethod("KerbalismData", new[] { typeof(Vessel) });
 		if (method == null) return null;
 		var data = method.Invoke(null, new object[] { vessel });
 		if (data == null) return null;
@@ -213,7 +213,7 @@ static class RealismAdapters {
 		var kerbals = new SavedNode { Name = "kerbals" };
 		foreach (var crew in vessel.GetVesselCrew()) {
 			var crewNode = new ConfigNode(crew.name.Replace(" ", "___"));
-			Invoke(baseType.GetMethod("Kerbal")!.Invoke(null, new object[] { crew.name })!, "Save", new[] { typeof(ConfigNode) }, crewNode);
+			Invoke(db.GetMethod("Kerbal")!.Invoke(null, new object[] { crew.name })!, "Save", new[] { typeof(ConfigNode) }, crewNode);
 			kerbals.Children.Add(GenericCompatibilityLayer.Capture(crewNode));
 		}
 		state.Children.Add(kerbals);
@@ -227,14 +227,14 @@ static class RealismAdapters {
 		var vessel = FlightGlobals.FindVessel(packet.Vessel);
 		if (vessel?.protoVessel == null) return false;
 		var db = LunaBridge.Find("KERBALISM.DB");
-		var kdataType = LunaBridge.Find("KERBALISM.VesselData");
+		var vesselDataType = LunaBridge.Find("KERBALISM.VesselData");
 		var kerbalType = LunaBridge.Find("KERBALISM.KerbalData");
-		if (db == null || kdataType == null) return true;
+		if (db == null || vesselDataType == null) return true;
 		var vesselNode = packet.State.Children.FirstOrDefault(n => n.Name == packet.Vessel.ToString());
 		if (vesselNode == null) return true;
 		var vessels = AccessTools.Field(db, "vessels")?.GetValue(null) as System.Collections.IDictionary
 			?? throw new MissingFieldException("Kerbalism vessel database API has changed.");
-		vessels[packet.Vessel] = Activator.CreateInstance(kdataType, vessel.protoVessel, GenericCompatibilityLayer.Restore(vesselNode))!;
+		vessels[packet.Vessel] = Activator.CreateInstance(vesselDataType, vessel.protoVessel, GenericCompatibilityLayer.Restore(vesselNode))!;
 		var kerbals = AccessTools.Field(db, "kerbals")?.GetValue(null) as System.Collections.IDictionary;
 		var crewState = packet.State.Children.FirstOrDefault(n => n.Name == "kerbals");
 		if (kerbals != null && kerbalType != null && crewState != null)
