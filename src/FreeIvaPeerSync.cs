@@ -99,14 +99,14 @@ namespace KerbalTogether
         private void SendLocal()
         {
             var addon = Addon;
-            var value = Member(addon, "ActiveKerbal") as ProtoCrewMember;
+            var crew = Member(addon, "ActiveKerbal") as ProtoCrewMember;
             var part = freeIvaType.GetProperty("CurrentPart", BindingFlags.Static | BindingFlags.Public)?.GetValue(null, null) as Part;
             var camera = InternalCamera.Instance;
             var mode = CameraManager.Instance == null ? CameraManager.CameraMode.Flight : CameraManager.Instance.currentCameraMode;
-            bool active = addon != null && value != null && part?.internalModel != null && camera != null &&
+            bool active = addon != null && crew != null && part?.internalModel != null && camera != null &&
                 (mode == CameraManager.CameraMode.IVA || mode == CameraManager.CameraMode.Internal);
-            if (value != null && rejectedKerbal != null && value.name != rejectedKerbal) rejectedKerbal = null;
-            if (value != null && value.name == rejectedKerbal) active = false;
+            if (crew != null && rejectedKerbal != null && crew.name != rejectedKerbal) rejectedKerbal = null;
+            if (crew != null && crew.name == rejectedKerbal) active = false;
             if (!active)
             {
                 if (wasActive) GenericCompatibilityLayer.Publish(new CompatibilityPacket { Kind = CompatibilityKind.Iva, State = new IvaPose().Save() });
@@ -119,7 +119,7 @@ namespace KerbalTogether
             var kerbalIva = Member(addon, "KerbalIva");
             var pose = new IvaPose {
                 Active = true, Buckled = (bool)(Member(addon, "buckled") ?? true),
-                Helmet = (bool)(Member(kerbalIva, "WearingHelmet") ?? false), Kerbal = value.name,
+                Helmet = (bool)(Member(kerbalIva, "WearingHelmet") ?? false), Kerbal = crew.name,
                 X = local.x, Y = local.y, Z = local.z, Qx = localRotation.x, Qy = localRotation.y, Qz = localRotation.z, Qw = localRotation.w,
                 Crouch = Mathf.Clamp01(Convert.ToSingle(Member(kerbalIva, "targetCrouchFraction") ?? 0f))
             };
